@@ -1,0 +1,45 @@
+/*
+ * Models a new customer registration: a password paired with an entity. The entity carries an
+ * email, a list of names, a list of labeled phones, an address with any number of street lines, a
+ * dealer flag and a customer ID.
+ */
+using System.Collections.Generic;
+
+namespace WebServices.Models
+{
+    internal class NewEntity
+    {
+        public Entity Customer { get; set; }
+        public string Password { get; set; }
+    }
+
+    internal class Phone
+    {
+        public string Label { get; set; }
+        public string Country { get; internal set; }
+        public string Telephone { get; internal set; }
+        public string Extension { get; internal set; }
+    }
+
+    internal class Address
+    {
+        public List<string> Streets { get; internal set; }
+        public string City { get; internal set; }
+        public string State { get; internal set; }
+        public string Zip { get; internal set; }
+        public string Country { get; internal set; }
+    }
+
+    internal class Entity
+    {
+        public string Email { get; set; }
+        public List<string> Names { get; set; }
+        public List<Phone> Phones { get; set; }
+        public Address Address { get; set; }
+        public bool IsDealer { get; set; }
+        /// <summary>
+        /// CustomerId has an internal setter, while Entity's other properties are public.
+        /// </summary>
+        public string CustomerId { get; internal set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebServices.Models
+{
+    internal class PurchaseInvoice
+    {
+        public string Id { get; set; }
+    }
+}
