@@ -10,10 +10,18 @@ using System;
 using System.Linq;
 using System.Text;
 using WebServices.Models;
-using WebServices.Native.Record;
+using static WebServices.Native.Record;
 
 namespace WebServices
 {
+    /// <summary>
+    /// The database that AR records are read from and saved to.
+    /// </summary>
+    enum DmaType : ushort
+    {
+        AR = 1
+    }
+
     static class DmaManagement
     {
         public static UInt64 GetARDMA(ManagedPWS pws, UInt64 nameDMA)

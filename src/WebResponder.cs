@@ -1,15 +1,13 @@
-using DocumentScanner;
 using Microsoft.OData;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Newtonsoft.Json.Linq;
-using Prophet;
-using Summus;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using WebServices.Native;
+using Belrelor;
 using WebServices.Services;
 using Tile0 = WebServices.Native.Tile0;
 using Newtonsoft.Json;

@@ -41,5 +41,13 @@ namespace WebServices.Models
         /// CustomerId has an internal setter, while Entity's other properties are public.
         /// </summary>
         public string CustomerId { get; internal set; }
+
+        /// <summary>
+        /// As with SimpleEntity, an entity is valid when it names its customer.
+        /// </summary>
+        public bool IsValid()
+        {
+            return !string.IsNullOrEmpty(CustomerId);
+        }
     }
 }

@@ -5,6 +5,7 @@
  */
 using System.Runtime.InteropServices;
 using System.Text;
+using WebServices.Models;
 
 namespace WebServices.Native
 {
@@ -31,6 +32,32 @@ namespace WebServices.Native
 
             [DllImport("Defusr.dll", CallingConvention = CallingConvention.Cdecl)]
             public static extern unsafe byte* get_pref(nint defaults, short subfield, byte* token, byte* pref);
+        }
+
+        /// <summary>
+        /// Fills modsPrivs from the native block when the user name and password are accepted:
+        /// apl up to its first zero byte, mods[0] and mods[1] as the main and secondary modules,
+        /// and each of the 32 privilege slots. On refusal modsPrivs is null.
+        /// </summary>
+        public static unsafe bool GetPriv(string userName, string password, out ModsPrivs modsPrivs)
+        {
+            if (!Native.GetPriv(userName, password, out var privsNative))
+            {
+                modsPrivs = null;
+                return false;
+            }
+
+            modsPrivs = new ModsPrivs
+            {
+                Apl = Encoding.ASCII.GetString((byte*)privsNative.apl, Helpers.Strlen((byte*)privsNative.apl, 100)),
+                MainModules = (PrimaryModules)privsNative.mods[0],
+                SecondaryModules = (SecondaryModules)privsNative.mods[1]
+            };
+            for (var i = 0; i < modsPrivs.Privs.Length; i++)
+            {
+                modsPrivs.Privs[i] = (Privileges)privsNative.privs[i];
+            }
+            return true;
         }
 
         public static unsafe string GetPref(nint defaults, short subfield, string token)

@@ -1,6 +1,5 @@
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
-using Prophet;
 using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;

@@ -274,6 +274,34 @@ namespace WebServices.Services
 			return 0;
 		}
 
+		/// <summary>
+		/// Steps the AR index from the first ten characters of the email, as ConfirmCustomer does,
+		/// and looks for an AR record whose login is that email.
+		/// </summary>
+		private bool DoesCustomerExist(ManagedPWS pws, string email)
+		{
+			var db = pws.dbapl == 0 ? (ushort)1 : pws.dbapl;
+			var ar_source = new byte[40];
+			Encoding.ASCII.GetBytes(email, 0, Math.Min(10, email.Length), ar_source, 0);
+			ulong arDMA;
+			short funct = 0;
+
+			while ((arDMA = Native.Record.IndexStep(db, Belrelor.ManagedGlobalDatabases.ArIx1((int)db).Native, ar_source, funct)) != 0
+				&& string.Compare(email, 0, Encoding.ASCII.GetString(ar_source, 0, Native.Helpers.Strlen(ar_source)), 0, Math.Min(10, email.Length), true) == 0)
+			{
+				funct = 1;
+				var arMMD = ManagedMMD.GetMMD(db, arDMA);
+				var login = arMMD.GetFieldString(Native.Acstuf.DatabaseIsSeedCompany() ? 66 : 62, 1);
+				ManagedMMD.FreeMMD(arMMD.Native);
+				if (string.Equals(login, email, StringComparison.InvariantCultureIgnoreCase))
+				{
+					return true;
+				}
+			}
+
+			return false;
+		}
+
 		public string Update(ManagedPWS pws, JToken data)
 		{
 			var request = data.ToObject<Entity>();

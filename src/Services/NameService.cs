@@ -7,7 +7,6 @@
  * record, edit relation list 2 (ship-to) or 13 (end user), save it and free it in a finally block.
  */
 using System;
-using Bridge;
 using DateTime = System.DateTime;
 using System.Linq;
 using System.Collections.Generic;
@@ -17,7 +16,6 @@ using Microsoft.OData.Edm;
 using Microsoft.OData.Edm.Csdl;
 using Microsoft.OData;
 using Belrelor;
-using DocumentScanner;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WebServices.Models;

@@ -9,7 +9,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Bridge;
 using Belrelor;
 using System.Collections.Generic;
 using System.Security.Claims;
@@ -90,7 +89,7 @@ namespace WebServices.Services
 				IEnumerable<EdmError> errors;
 				// TryWriteCsdl reports failure through its return value and error list instead of
 				// throwing.
-				if (!model.TryWriteCsdl(writer, CsdlTarget.OData, out errors))
+				if (!CsdlWriter.TryWriteCsdl(model, writer, CsdlTarget.OData, out errors))
 				{
 					foreach (var error in errors)
 					{

@@ -6,7 +6,6 @@ namespace WebServices.Services
     using System.Collections.Generic;
     using System.Linq;
     using System.Security.Claims;
-    using StatusCodes;
     using Native;
     using Models = Models;
     using Models;

@@ -6,7 +6,6 @@ using System;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Belrelor;
-using WebServices.Controllers.Data.PIL.Domain;
 
 namespace WebServices.Services.OData.Filter.Visitors
 {

@@ -11,7 +11,6 @@ using Microsoft.OData;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Belrelor;
-using WebServices.Controllers.Data.PIL.Domain;
 using SingleValueNode = Microsoft.OData.UriParser.SingleValueNode;
 
 namespace WebServices.Services.OData.Filter.Visitors

@@ -7,7 +7,6 @@ using Microsoft.OData;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Belrelor;
-using WebServices.Controllers.Data.PIL.Domain;
 
 
 namespace WebServices.Services.OData.Filter.Visitors
