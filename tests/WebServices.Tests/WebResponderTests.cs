@@ -1,0 +1,30 @@
+using Belrelor;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace WebServices.Tests
+{
+    public class WebResponderTests
+    {
+        static JObject Send(string body)
+        {
+            return JObject.Parse(WebResponder.ReceiveRequest(new ManagedPWS(1), body));
+        }
+
+        [Fact]
+        public void RequestWithoutFunctionIsRefused()
+        {
+            var answer = Send("{\"data\":{}}");
+            Assert.Equal("error", (string)answer["status"]);
+            Assert.Equal("No function given.", (string)answer["message"]);
+        }
+
+        [Fact]
+        public void BodyThatIsNotJsonIsRefused()
+        {
+            var answer = Send("this is not json");
+            Assert.Equal("error", (string)answer["status"]);
+            Assert.Equal("Error parsing JSON.", (string)answer["message"]);
+        }
+    }
+}
