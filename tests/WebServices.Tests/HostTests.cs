@@ -1,0 +1,31 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace WebServices.Tests
+{
+    /// <summary>Requests through the plug-in as the host example joins it to the stand-in host.</summary>
+    public class HostTests
+    {
+        static JObject Send(string body)
+        {
+            return JObject.Parse(WebResponder.ReceiveRequest(Host.Program.Setup(), body));
+        }
+
+        [Fact]
+        public void LoginOfAHostUserGetsTokens()
+        {
+            var answer = Send("{\"function\":{\"Class\":\"system\",\"Method\":\"login\"},\"data\":{\"username\":\"admin\",\"password\":\"admin-secret\"}}");
+            Assert.Equal("success", (string)answer["status"]);
+            Assert.Equal(15, (int)answer["data"]["User"]["Mods"]);
+            Assert.NotNull(Services.AuthenticationService.ConfirmAccessToken((string)answer["data"]["AccessToken"]));
+            Assert.False(string.IsNullOrEmpty((string)answer["data"]["RefreshToken"]));
+        }
+
+        [Fact]
+        public void WrongWebUserPasswordIsRefused()
+        {
+            var answer = Send("{\"user\":\"webservice\",\"password\":\"wrong\",\"function\":{\"Class\":\"customer\",\"Method\":\"login\"},\"data\":{}}");
+            Assert.Equal("Incorrect db login", (string)answer["message"]);
+        }
+    }
+}
