@@ -16,18 +16,18 @@ namespace WebServices.Models
     internal class Phone
     {
         public string Label { get; set; }
-        public string Country { get; internal set; }
-        public string Telephone { get; internal set; }
-        public string Extension { get; internal set; }
+        public string Country { get; set; }
+        public string Telephone { get; set; }
+        public string Extension { get; set; }
     }
 
     internal class Address
     {
-        public List<string> Streets { get; internal set; }
-        public string City { get; internal set; }
-        public string State { get; internal set; }
-        public string Zip { get; internal set; }
-        public string Country { get; internal set; }
+        public List<string> Streets { get; set; }
+        public string City { get; set; }
+        public string State { get; set; }
+        public string Zip { get; set; }
+        public string Country { get; set; }
     }
 
     internal class Entity
@@ -37,10 +37,7 @@ namespace WebServices.Models
         public List<Phone> Phones { get; set; }
         public Address Address { get; set; }
         public bool IsDealer { get; set; }
-        /// <summary>
-        /// CustomerId has an internal setter, while Entity's other properties are public.
-        /// </summary>
-        public string CustomerId { get; internal set; }
+        public string CustomerId { get; set; }
 
         /// <summary>
         /// As with SimpleEntity, an entity is valid when it names its customer.

@@ -38,9 +38,9 @@ namespace WebServices.Services {
 
             Claim c;
             // The string form of the request data is used as the refresh token. The claim looked
-            // up is the standard name claim URI, the ClaimTypes.Name value, and if it is absent
-            // the call falls through to the error.
-            if ((c = AuthenticationService.ConfirmRefreshToken(data.ToString()).FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")) != null) {
+            // up is the standard name claim URI, the ClaimTypes.Name value, and if the token is
+            // refused or the claim is absent the call falls through to the error.
+            if ((c = AuthenticationService.ConfirmRefreshToken(data.ToString())?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")) != null) {
 
                 // The User passed here has only an id and the fixed role, with no modules or
                 // privileges, unlike the one built at login.

@@ -6,7 +6,7 @@ namespace WebServices.Tests
     /// <summary>Requests through the plug-in as the host example joins it to the stand-in host.</summary>
     public class HostTests
     {
-        static JObject Send(string body)
+        internal static JObject Send(string body)
         {
             return JObject.Parse(WebResponder.ReceiveRequest(Host.Program.Setup(), body));
         }
