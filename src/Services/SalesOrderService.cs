@@ -88,7 +88,7 @@ namespace WebServices.Services
                 return Responses.CreateError(ServiceStatusCode.DoesNotExist, "Order " + orderID + " does not exist.");
             }
 
-            var responseType = (Models.SalesOrderWebResponse)(data["sendUpdates"]?.Value<SalesOrderWebResponse>() ?? 0);
+            var responseType = (Models.SalesOrderWebResponse)(data["sendUpdates"]?.ToObject<SalesOrderWebResponse>() ?? 0);
 
             if (VerifyUserCanAccessOrder(pws, nameDMA, orderDMA) == false)
             {
@@ -144,7 +144,7 @@ namespace WebServices.Services
 
             var nameDMA = DmaManagement.GetNameDMA(pws, customerID);
 
-            var responseType = (Models.SalesOrderWebResponse)(data["sendUpdates"]?.Value<SalesOrderWebResponse>() ?? 0);
+            var responseType = (Models.SalesOrderWebResponse)(data["sendUpdates"]?.ToObject<SalesOrderWebResponse>() ?? 0);
 
             var setupLotInfo = data["setupLotInfo"]?.Value<bool>() ?? false;
 
@@ -341,7 +341,7 @@ namespace WebServices.Services
 
             if (SedSO.DealerFinalizeSalesorder(orderDMA, false))
             {
-                var responseType = (Models.SalesOrderWebResponse)(data["sendUpdates"]?.Value<SalesOrderWebResponse>() ?? 0);
+                var responseType = (Models.SalesOrderWebResponse)(data["sendUpdates"]?.ToObject<SalesOrderWebResponse>() ?? 0);
 
                 var setupLotInfo = data["setupLotInfo"]?.Value<bool>() ?? false;
 
@@ -831,7 +831,7 @@ namespace WebServices.Services
             so.Finalized = mmd.GetField32(WebSalesOrderFields.SO_finalized) == 1;
             so.Voided = mmd.GetField32(WebSalesOrderFields.SO_voided) == 1;
 
-            var customDataCount = mmd.RelationCount(WebSalesOrderFields.SO_customDataKey);
+            var customDataCount = mmd.SubfieldCount(WebSalesOrderFields.SO_customDataKey);
             if (customDataCount > 0)
             {
                 so.CustomData = new Dictionary<string, string>();

@@ -58,6 +58,13 @@ namespace Belrelor
             return prefs.TryGetValue(name, out var value) ? value : "";
         }
 
+        /// <summary>The preferences whose names start with prefix, as (rest of the name, value), in name order.</summary>
+        public static IEnumerable<(string Name, string Value)> Named(string prefix)
+        {
+            return prefs.Where(p => p.Key.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase))
+                .OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => (p.Key.Substring(prefix.Length), p.Value));
+        }
+
         /// <summary>The user with this name and password, or null.</summary>
         public static HostUser FindUser(string name, string password)
         {

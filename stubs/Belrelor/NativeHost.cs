@@ -41,15 +41,17 @@ namespace Belrelor
             public delegate* unmanaged<ushort> get_thread_dbcur;
             public delegate* unmanaged<byte*, byte*, byte*, byte> GetPriv;
             public delegate* unmanaged<nint, short, byte*, byte*, byte*> get_pref;
-            public IntPtr web_list_shipto;
+            public delegate* unmanaged<IntPtr, int> web_list_shipto;
             public delegate* unmanaged<byte*, byte*> incdoc;
             public delegate* unmanaged<ushort> DatabaseIsSeedCompany;
             public delegate* unmanaged<ushort, byte*, byte*, ushort, byte*, byte*, ushort> PutModscreenCounter;
             public delegate* unmanaged<ushort, byte*, byte*, ushort, byte*, byte*, byte*> GetModscreenCounter;
             public delegate* unmanaged<byte*, byte*> make_alphaname;
-            public IntPtr AddEnduserShipto, LookupEnduserShipto, get_lot_committedf, FromLotUOMf, AddLotsToWebSalesorder;
-            public IntPtr dealer_create_salesorder2, dealer_get_salesorder, dealer_update_salesorder, dealer_finalize_salesorder;
-            public IntPtr dealer_void_salesorder, dealer_add_line_items, dealer_list_all, dealer_list_endusers, dealer_list_salesorders;
+            public IntPtr AddEnduserShipto, LookupEnduserShipto, get_lot_committedf, FromLotUOMf;
+            public delegate* unmanaged<ulong, IntPtr, int> AddLotsToWebSalesorder;
+            public delegate* unmanaged<IntPtr, int> dealer_create_salesorder2, dealer_get_salesorder, dealer_update_salesorder;
+            public delegate* unmanaged<ulong, int, int> dealer_finalize_salesorder;
+            public delegate* unmanaged<IntPtr, int> dealer_void_salesorder, dealer_add_line_items, dealer_list_all, dealer_list_endusers, dealer_list_salesorders;
             public delegate* unmanaged<byte*, void> outprobe;
         }
 
@@ -71,11 +73,22 @@ namespace Belrelor
                         get_thread_dbcur = &GetThreadDbCur,
                         GetPriv = &GetPriv,
                         get_pref = &GetPref,
+                        web_list_shipto = &SalesOrders.ListShipTos,
                         incdoc = &IncDoc,
                         DatabaseIsSeedCompany = &DatabaseIsSeedCompany,
                         PutModscreenCounter = &PutModscreenCounter,
                         GetModscreenCounter = &GetModscreenCounter,
                         make_alphaname = &MakeAlphaName,
+                        AddLotsToWebSalesorder = &SalesOrders.AddLots,
+                        dealer_create_salesorder2 = &SalesOrders.Create,
+                        dealer_get_salesorder = &SalesOrders.Get,
+                        dealer_update_salesorder = &SalesOrders.Update,
+                        dealer_finalize_salesorder = &SalesOrders.Finalize,
+                        dealer_void_salesorder = &SalesOrders.Void,
+                        dealer_add_line_items = &SalesOrders.AddLineItems,
+                        dealer_list_all = &SalesOrders.ListAll,
+                        dealer_list_endusers = &SalesOrders.ListEndUsers,
+                        dealer_list_salesorders = &SalesOrders.ListOrders,
                         outprobe = &OutProbe,
                     };
                     ((delegate* unmanaged<HostCalls*, void>)NativeLibrary.GetExport(library, "belrelor_set_host"))(&calls);
@@ -165,18 +178,18 @@ namespace Belrelor
         static byte* GetPref(nint defaults, short subfield, byte* token, byte* pref) => Put(pref, 100, HostSettings.Get(Text(token)));
 
         /// <summary>The next document number: the last run of digits goes up by one, keeping its width.</summary>
-        [UnmanagedCallersOnly]
-        static byte* IncDoc(byte* docno)
+        internal static string NextDocument(string text)
         {
-            var text = Text(docno);
             var end = text.Length;
             while (end > 0 && !char.IsDigit(text[end - 1])) end--;
             var start = end;
             while (start > 0 && char.IsDigit(text[start - 1])) start--;
-            var next = start == end ? text + "1"
+            return start == end ? text + "1"
                 : text.Substring(0, start) + (ulong.Parse(text.Substring(start, end - start)) + 1).ToString().PadLeft(end - start, '0') + text.Substring(end);
-            return Put(ThreadBuffer(ref docNo), 200, next);
         }
+
+        [UnmanagedCallersOnly]
+        static byte* IncDoc(byte* docno) => Put(ThreadBuffer(ref docNo), 200, NextDocument(Text(docno)));
 
         /// <summary>The stand-in's database is an ordinary company, not the seed company.</summary>
         [UnmanagedCallersOnly]
