@@ -16,7 +16,7 @@ namespace WebServices.Models
 
     internal class Search
     {
-        public List<string> Keywords { get; internal set; }
-        public bool ById { get; internal set; }
+        public List<string> Keywords { get; set; }
+        public bool ById { get; set; }
     }
 }

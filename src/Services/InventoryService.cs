@@ -53,7 +53,8 @@ namespace WebServices.Services
 				if (search.ById)
 				{
 					var inv_ix1 = ManagedGlobalDatabases.InventoryIx1((int)db);
-					var temp = Encoding.ASCII.GetBytes(keyword.ToUpper());
+					var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
+					Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 
 					var invDMA = Native.Record.IndexBest(1, inv_ix1.Native, temp);
 					if (string.Equals(Encoding.ASCII.GetString(temp, 0, Native.Helpers.Strlen(temp)), keyword, StringComparison.InvariantCultureIgnoreCase))
@@ -68,7 +69,8 @@ namespace WebServices.Services
 					short i = 0;
 					while (true)
 					{
-						var temp = Encoding.ASCII.GetBytes(keyword.ToUpper());
+						var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
+						Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 						ulong invDMA = Native.Record.IndexStep(1, inv_ix9.Native, temp, i);
 
 						if (invDMA == 0 || string.Compare(Encoding.ASCII.GetString(temp, 0, Native.Helpers.Strlen(temp)), 0, keyword, 0, count, true) != 0)

@@ -60,8 +60,8 @@ namespace WebServices.Services
 		private class AssociateRequest
 		{
 			public string NameID { get; set; }
-			public string CustomerID { get; internal set; }
-			public string Type { get; internal set; }
+			public string CustomerID { get; set; }
+			public string Type { get; set; }
 
 			/// <summary>
 			/// All three identifiers must be non-empty; Type is checked only for presence here, and
@@ -75,9 +75,9 @@ namespace WebServices.Services
 
 		private class DisassociateRequest
 		{
-			public string NameID { get; internal set; }
-			public string CustomerID { get; internal set; }
-			public string Type { get; internal set; }
+			public string NameID { get; set; }
+			public string CustomerID { get; set; }
+			public string Type { get; set; }
 
 			internal bool IsValid()
 			{

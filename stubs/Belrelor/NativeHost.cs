@@ -47,7 +47,10 @@ namespace Belrelor
             public delegate* unmanaged<ushort, byte*, byte*, ushort, byte*, byte*, ushort> PutModscreenCounter;
             public delegate* unmanaged<ushort, byte*, byte*, ushort, byte*, byte*, byte*> GetModscreenCounter;
             public delegate* unmanaged<byte*, byte*> make_alphaname;
-            public IntPtr AddEnduserShipto, LookupEnduserShipto, get_lot_committedf, FromLotUOMf;
+            public delegate* unmanaged<IntPtr, ushort, ulong*, ulong, void> AddEnduserShipto;
+            public delegate* unmanaged<IntPtr, void> LookupEnduserShipto;
+            public delegate* unmanaged<ulong, IntPtr, double*, double*, sbyte*, sbyte*, sbyte*, double*, sbyte*, double*, double*, double*, byte*, void> get_lot_committedf;
+            public delegate* unmanaged<double*, byte*, double*, ulong, IntPtr, byte*, double> FromLotUOMf;
             public delegate* unmanaged<ulong, IntPtr, int> AddLotsToWebSalesorder;
             public delegate* unmanaged<IntPtr, int> dealer_create_salesorder2, dealer_get_salesorder, dealer_update_salesorder;
             public delegate* unmanaged<ulong, int, int> dealer_finalize_salesorder;
@@ -79,6 +82,10 @@ namespace Belrelor
                         PutModscreenCounter = &PutModscreenCounter,
                         GetModscreenCounter = &GetModscreenCounter,
                         make_alphaname = &MakeAlphaName,
+                        AddEnduserShipto = &EndUsers.Add,
+                        LookupEnduserShipto = &EndUsers.Lookup,
+                        get_lot_committedf = &Lots.Committed,
+                        FromLotUOMf = &Lots.FromLotUom,
                         AddLotsToWebSalesorder = &SalesOrders.AddLots,
                         dealer_create_salesorder2 = &SalesOrders.Create,
                         dealer_get_salesorder = &SalesOrders.Get,
@@ -100,7 +107,7 @@ namespace Belrelor
             }
         }
 
-        static string Text(byte* text, int max = 200)
+        internal static string Text(byte* text, int max = 200)
         {
             var length = 0;
             while (length < max && text[length] != 0) length++;
@@ -212,13 +219,8 @@ namespace Belrelor
             return counter == null ? value : Put(value, 200, counter);
         }
 
-        /// <summary>The name as it sorts: upper case, letters and digits only.</summary>
         [UnmanagedCallersOnly]
-        static byte* MakeAlphaName(byte* nameS)
-        {
-            var alpha = new string(Text(nameS).ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
-            return Put(ThreadBuffer(ref alphaName), 200, alpha);
-        }
+        static byte* MakeAlphaName(byte* nameS) => Put(ThreadBuffer(ref alphaName), 200, EndUsers.Alpha(Text(nameS)));
 
         [UnmanagedCallersOnly]
         static void OutProbe(byte* message) => Console.WriteLine(Marshal.PtrToStringAnsi((IntPtr)message));

@@ -325,7 +325,7 @@ namespace Belrelor
         internal static int ListShipTos(IntPtr mmd) => ListNames(mmd, 2);
 
         [UnmanagedCallersOnly]
-        internal static int ListEndUsers(IntPtr mmd) => ListNames(mmd, 3);
+        internal static int ListEndUsers(IntPtr mmd) => ListNames(mmd, 13);
 
         /// <summary>The web's choice lists: each "LIST name=a|b" preference gives field 1 the name and field 4 the choices.</summary>
         [UnmanagedCallersOnly]
@@ -352,7 +352,8 @@ namespace Belrelor
         /// <summary>
         /// Assigns the order's lines the quantity they need from the item's lots that are not held
         /// (no lot flags), first lot first. An item sold by weight ("L") needs the weight in its
-        /// HOW_SOLD per unit ordered. 0 all covered, 1 some lines short (field 1, relation 1 the
+        /// HOW_SOLD per unit ordered; a lot in another weight unit is converted (Lots.Factor), and
+        /// what it gives is kept in the lot's unit. 0 all covered, 1 some lines short (field 1, relation 1 the
         /// item, relation 2 the line, field 2 the units missing), 3 the order is void, 4 no such order.
         /// </summary>
         [UnmanagedCallersOnly]
@@ -378,14 +379,15 @@ namespace Belrelor
                     var lot = Load(lotDma, ManagedGlobalDatabases.LOT);
                     if (needed <= 0 || lot == null || Field(lot, 113).Length > 0) continue;
                     var handle = RecordStore.Load(lotDma);
-                    var available = new ManagedMMD(handle).GetFixedField64(-8) - Committed(lotDma, soDma);
+                    var factor = Belrelor.Lots.Factor(lot, Field(item, 71));
+                    var available = (new ManagedMMD(handle).GetFixedField64(-8) - Committed(lotDma, soDma)) * factor;
                     RecordStore.Free(handle);
                     var taken = Math.Min(needed, available);
                     if (taken <= 0) continue;
                     var k = Relations(order, Lots).Count + 1;
                     Put(order.Relations, Lots, k, lotDma);
                     Put(order.Fields, LotLines, k, line.ToString(CultureInfo.InvariantCulture));
-                    Put(order.Fields, LotQuantities, k, taken.ToString(CultureInfo.InvariantCulture));
+                    Put(order.Fields, LotQuantities, k, (taken / factor).ToString(CultureInfo.InvariantCulture));
                     needed -= taken;
                 }
                 if (needed > 0)
