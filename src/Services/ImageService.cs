@@ -52,7 +52,11 @@ namespace WebServices.Services
 					}
 				}
 			}
-			catch (System.Exception) { }
+			catch (System.Exception)
+			{
+				ManagedMMD.FreeMMD(imageMMD.Native);
+				return Responses.CreateError(ImageStatusCode.BadRequest, "Not an image");
+			}
 
 			Belrelor.Image.ImageManagementService.FileImage(pws, imageMMD);
 			return Responses.Success;
