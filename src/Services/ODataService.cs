@@ -69,8 +69,8 @@ namespace WebServices.Services
 				{
 					Directory.CreateDirectory("DataModel");
 				}
-				builder.SaveJson("DataModel\\PilotTables.json");
-				WriteModelToCsdl(this.edmModel, "DataModel\\csdl.xml");
+				builder.SaveJson(Path.Combine("DataModel", "PilotTables.json"));
+				WriteModelToCsdl(this.edmModel, Path.Combine("DataModel", "csdl.xml"));
 			}
 			catch (Exception e)
 			{

@@ -107,7 +107,7 @@ namespace Belrelor
             switch (type & 127)
             {
                 case 1: bytes = new[] { value.GetByte() }; break;
-                case 2: bytes = BitConverter.GetBytes(value.GetInt16()); break;
+                case 2: case 10: bytes = BitConverter.GetBytes(value.GetInt16()); break;
                 case 3: bytes = BitConverter.GetBytes(value.GetInt32()); break;
                 case 5: bytes = BitConverter.GetBytes(value.GetSingle()); break;
                 case 6: bytes = BitConverter.GetBytes(value.GetDouble()); break;

@@ -62,12 +62,14 @@ namespace WebServices.Services.OData {
 
         /// <summary>
         /// Builds the property values for one record, or for one subfield position when subIndex is
-        /// set. Without a partial $select, every fixed field and then every elastic field is
-        /// included and no nested writes are returned. With one, PropertyTranslator turns each
+        /// set. Without a partial $select, the fields that have a property on the type being
+        /// written are included: the fixed fields and then the elastic fields of the table, or the
+        /// elastic fields of the complex type when one is given, and each $expand item becomes a
+        /// nested write. With one, PropertyTranslator turns each
         /// selected item into either a plain value or a deferred nested write, which must run later
         /// inside the owning resource's write.
         /// </summary>
-        public (List<ODataProperty> Props, List<Action<ODataWriter>> WriteNested) MakeProps(IEntityItem entityItem, ManagedMMD recordMMD, int? subIndex = null) {
+        public (List<ODataProperty> Props, List<Action<ODataWriter>> WriteNested) MakeProps(IEntityItem entityItem, ManagedMMD recordMMD, int? subIndex = null, ComplexTypeDef complexTypeDef = null) {
 
             List<ODataProperty> props = new List<ODataProperty>();
             List<Action<ODataWriter>> writeNested = new List<Action<ODataWriter>>();
@@ -89,8 +91,8 @@ namespace WebServices.Services.OData {
             }
             else {
 
-                var fixedFields = currentFileEntry.FixedProperties.Values;
-                var elasticFields = currentFileEntry.ElasticProperties.Values;
+                var fixedFields = currentFileEntry.FixedProperties.Values.Where(f => complexTypeDef == null && f.EdmStructuralProperty != null);
+                var elasticFields = currentFileEntry.ElasticProperties.Values.Where(f => f.EdmStructuralProperty != null && f.ComplexField == complexTypeDef?.FieldName);
 
                 foreach (var prop in fixedFields) {
                     var odataProp = FieldBuilder.MakeFixedField(prop, recordMMD);
@@ -100,6 +102,14 @@ namespace WebServices.Services.OData {
                 foreach (var prop in elasticFields) {
                     var odataProp = FieldBuilder.MakeElasticField(prop, recordMMD, subIndex);
                     props.Add(odataProp);
+                }
+
+                // An $expand beside the full selection still writes its navigations.
+                var visitor = new PropertyTranslator(currentFileEntry, context, recordMMD, subIndex);
+                foreach (var prop in entityItem.SelectExpand?.SelectedItems.OfType<ExpandedNavigationSelectItem>() ?? Enumerable.Empty<ExpandedNavigationSelectItem>()) {
+                    if (prop.TranslateWith(visitor) is EntityDeferredProperty defProp) {
+                        writeNested.Add(defProp.Finish);
+                    }
                 }
 
             }
@@ -135,7 +145,7 @@ namespace WebServices.Services.OData {
                                 TypeName = complexTypeDef.EdmType.FullName,
                             };
 
-                            var (Props, WriteNested) = this.MakeProps(entityItem, recordMMD, subItem);
+                            var (Props, WriteNested) = this.MakeProps(entityItem, recordMMD, subItem, complexTypeDef);
 
                             complexTypeResource.Properties = Props;
 
@@ -159,7 +169,7 @@ namespace WebServices.Services.OData {
                         TypeName = complexTypeDef.TypeName,
                     };
 
-                    var (Props, WriteNested) = this.MakeProps(entityItem, recordMMD);
+                    var (Props, WriteNested) = this.MakeProps(entityItem, recordMMD, null, complexTypeDef);
 
                     complexTypeResource.Properties = Props;
 

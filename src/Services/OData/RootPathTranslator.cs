@@ -177,7 +177,7 @@ namespace WebServices.Services.OData
         /// <summary>
         /// Only the first key of the segment is used. It must name one of the file's index
         /// definitions and its value must be a string. Any other case yields null, as do an index
-        /// that fails to open and a key with no match, where IndexBest returns 0.
+        /// that fails to open and a key with no exact match, where IndexExact returns 0.
         /// </summary>
         public override RootPathTranslator Translate(KeySegment segment)
         {
@@ -189,7 +189,7 @@ namespace WebServices.Services.OData
                     var indexHandle = Native.Index.OpenIndex(context.DBcur, (ushort)FileEntry.Id, foundIndexDef.IndexNum);
                     if (indexHandle != IntPtr.Zero)
                     {
-                        var selectDMA = Native.Record.IndexBest(context.DBcur, indexHandle, keyValue);
+                        var selectDMA = Native.Record.IndexExact(context.DBcur, indexHandle, keyValue);
                         if (selectDMA != 0)
                         {
                             return new KeyedPathTranslator(context, selectDMA, segment, this.FileEntry);

@@ -63,6 +63,10 @@ namespace WebServices.Services.OData.Filter.Visitors
                     return ProcessorDelegate.Create((f, r) => left.Process(f, r) && right.Process(f, r));
             }
             case BinaryOperatorKind.Equal:
+                if (EdmTypeSemantics.IsInt32(nodeIn.Left.TypeReference))
+                    return Compare(new Int32QueryNodeVisitor(), nodeIn, (l, rg) => l == rg);
+                if (EdmTypeSemantics.IsString(nodeIn.Left.TypeReference))
+                    return Compare(new StringQueryNodeVisitor(), nodeIn, (l, rg) => l == rg);
                 // Only the left operand's type picks the comparison; the right operand is compiled
                 // with the same visitor as the left.
                 if (EdmTypeSemantics.IsBoolean(nodeIn.Left.TypeReference))
@@ -94,6 +98,10 @@ namespace WebServices.Services.OData.Filter.Visitors
                 // method.
                 break;
             case BinaryOperatorKind.NotEqual:
+                if (EdmTypeSemantics.IsInt32(nodeIn.Left.TypeReference))
+                    return Compare(new Int32QueryNodeVisitor(), nodeIn, (l, rg) => l != rg);
+                if (EdmTypeSemantics.IsString(nodeIn.Left.TypeReference))
+                    return Compare(new StringQueryNodeVisitor(), nodeIn, (l, rg) => l != rg);
                 if (EdmTypeSemantics.IsBoolean(nodeIn.Left.TypeReference))
                 {
                     var left = nodeIn.Left.Accept(this);
@@ -113,9 +121,11 @@ namespace WebServices.Services.OData.Filter.Visitors
                     });
                 }
                 break;
-            // Ordering operators are handled here only for dates; for example a numeric gt has no
-            // case of its own and reaches base.Visit.
+            // Ordering operators are handled here only for integers and dates; for example a
+            // string gt has no case of its own and reaches base.Visit.
             case BinaryOperatorKind.GreaterThan:
+                if (EdmTypeSemantics.IsInt32(nodeIn.Left.TypeReference))
+                    return Compare(new Int32QueryNodeVisitor(), nodeIn, (l, rg) => l > rg);
                 if (EdmTypeSemantics.IsDate(nodeIn.Left.TypeReference))
                 {
                     var visitor = new DateNodeVisitor();
@@ -130,6 +140,8 @@ namespace WebServices.Services.OData.Filter.Visitors
                 }
                 break;
             case BinaryOperatorKind.GreaterThanOrEqual:
+                if (EdmTypeSemantics.IsInt32(nodeIn.Left.TypeReference))
+                    return Compare(new Int32QueryNodeVisitor(), nodeIn, (l, rg) => l >= rg);
                 if (EdmTypeSemantics.IsDate(nodeIn.Left.TypeReference))
                 {
                     var visitor = new DateNodeVisitor();
@@ -139,6 +151,8 @@ namespace WebServices.Services.OData.Filter.Visitors
                 }
                 break;
             case BinaryOperatorKind.LessThan:
+                if (EdmTypeSemantics.IsInt32(nodeIn.Left.TypeReference))
+                    return Compare(new Int32QueryNodeVisitor(), nodeIn, (l, rg) => l < rg);
                 if (EdmTypeSemantics.IsDate(nodeIn.Left.TypeReference))
                 {
                     var visitor = new DateNodeVisitor();
@@ -148,6 +162,8 @@ namespace WebServices.Services.OData.Filter.Visitors
                 }
                 break;
             case BinaryOperatorKind.LessThanOrEqual:
+                if (EdmTypeSemantics.IsInt32(nodeIn.Left.TypeReference))
+                    return Compare(new Int32QueryNodeVisitor(), nodeIn, (l, rg) => l <= rg);
                 if (EdmTypeSemantics.IsDate(nodeIn.Left.TypeReference))
                 {
                     var visitor = new DateNodeVisitor();
@@ -183,6 +199,17 @@ namespace WebServices.Services.OData.Filter.Visitors
         }
         // Reached by every case that breaks and by operators this switch does not list.
         return base.Visit(nodeIn);
+        }
+
+        /// <summary>
+        /// Compiles both operands with the visitor of their type and compares their values for
+        /// each record.
+        /// </summary>
+        private static IPilotProcessor<bool> Compare<T>(QueryNodeVisitor<IPilotProcessor<T>> visitor, BinaryOperatorNode nodeIn, Func<T, T, bool> compare)
+        {
+            var left = nodeIn.Left.Accept(visitor);
+            var right = nodeIn.Right.Accept(visitor);
+            return ProcessorDelegate.Create((f, r) => compare(left.Process(f, r), right.Process(f, r)));
         }
 
         public override IPilotProcessor<bool> Visit(ConstantNode nodeIn)

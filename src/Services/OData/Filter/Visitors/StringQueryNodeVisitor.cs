@@ -1,6 +1,6 @@
 /*
- * Compiles string filter operands; constants keep the raw literal text as written in the filter
- * rather than the parsed value.
+ * Compiles string filter operands: a property reads the record's text, and a constant is the
+ * parsed value of the literal, without its quotes.
  */
 using System;
 using Microsoft.OData;
@@ -13,9 +13,21 @@ namespace WebServices.Services.OData.Filter.Visitors
 {
     class StringQueryNodeVisitor : RefQueryNodeVisitor<string>
     {
-        public override IPilotProcessor<string> Visit(ConstantNode nodeIn)
+        public override IPilotProcessor<string> Visit(SingleValuePropertyAccessNode nodeIn)
         {
-            return new Constant<string>(nodeIn.LiteralText);
+            return new ProcessorDelegate<string>((fe, r) =>
+            {
+                // Elastic fields give their first subfield, fixed fields the text at their offset.
+                if (fe.ElasticProperties.TryGetValue(nodeIn.Property.Name, out ElasticFieldDef elasticPropertyDef))
+                {
+                    return r.GetFieldString(elasticPropertyDef.Index);
+                }
+                if (fe.FixedProperties.TryGetValue(nodeIn.Property.Name, out FixedFieldDef fixedPropertyDef))
+                {
+                    return r.GetFixedString(fixedPropertyDef.Offset, fixedPropertyDef.FieldSize);
+                }
+                return null;
+            });
         }
 
         protected override IEdmType TypeDefinition { get; } = EdmCoreModel
