@@ -182,6 +182,7 @@ namespace WebServices
             {"salesOrders", new SalesOrderService()},
             {"inventory", new InventoryService()},
             {"name", new NameService()},
+            {"purchaseInvoice", new PurcahseInvoiceService()},
             {"system", new SystemService()}
         };
 
