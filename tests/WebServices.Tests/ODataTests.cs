@@ -66,6 +66,13 @@ namespace WebServices.Tests
         }
 
         [Fact]
+        public void SkipPassesOverTheFirstRecordsThatTheFilterAccepts()
+        {
+            Assert.Equal(new[] { "PI-5002" }, Values(Get("PIs?$skip=1&$top=1&$select=ID"), "ID"));
+            Assert.Equal(new[] { "PI-5003" }, Values(Get("PIs?$filter=ID ne 'PI-5001'&$skip=1&$select=ID"), "ID"));
+        }
+
+        [Fact]
         public void ExpandWritesRelationsAndComplexFields()
         {
             var ben = Get("ARs('BEN@SEEDS.EXAMPLE')?$select=LOGIN&$expand=SHIP_TOS($select=ID;$filter=CITY eq 'Bismarck'),END_USERS($select=ID)")["data"];

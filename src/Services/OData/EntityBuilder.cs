@@ -214,11 +214,11 @@ namespace WebServices.Services.OData {
         }
 
         /// <summary>
-        /// Returns true only when the record was loaded, passed both filters and was written. The
-        /// finally block frees the record's memory whether the record is written, filtered out or
-        /// an exception is thrown while writing.
+        /// Returns true only when the record was loaded and passed both filters; it is written only
+        /// when write is true. The finally block frees the record's memory whether the record is
+        /// written, filtered out or an exception is thrown while writing.
         /// </summary>
-        public bool HandleEntity(ODataWriter odataWriter, FileEntry fileEntry, IEntityItem entityItem, ushort dbcur, ulong dma) {
+        public bool HandleEntity(ODataWriter odataWriter, FileEntry fileEntry, IEntityItem entityItem, ushort dbcur, ulong dma, bool write = true) {
 
             ManagedMMD recordMMD = default;
 
@@ -228,7 +228,9 @@ namespace WebServices.Services.OData {
 
                 if (recordMMD.Native != IntPtr.Zero && this.FilterEntity(entityItem, recordMMD)) {
 
-                    this.HandleEntity(odataWriter, fileEntry, entityItem, recordMMD);
+                    if (write) {
+                        this.HandleEntity(odataWriter, fileEntry, entityItem, recordMMD);
+                    }
 
                     return true;
 

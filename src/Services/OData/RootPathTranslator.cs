@@ -155,7 +155,8 @@ namespace WebServices.Services.OData
                 odataWriter.Write(odataREsourceSet, () =>
                 {
                     // Same limit as the count branch: the loop ends once HandleEntity has returned
-                    // true Skip + Top times, or at the end of the chain.
+                    // true Skip + Top times, or at the end of the chain. The first Skip records
+                    // that pass the filter are counted while count is below zero and not written.
                     long count = -(odataUri.Skip) ?? 0;
                     ulong dma = FileEntry.MasterLinkDMA;
                     while (dma != 0 && (odataUri.Top == null || count < odataUri.Top))
@@ -163,7 +164,7 @@ namespace WebServices.Services.OData
                         MasterListElement mle = MasterListElement.GetMLE(context.DBcur, dma);
                         if (mle.ML_rcdDMA != 0)
                         {
-                            if (this.entityBuilder.HandleEntity(odataWriter, this.currentFileEntry, rootEntity, context.DBcur, dma))
+                            if (this.entityBuilder.HandleEntity(odataWriter, this.currentFileEntry, rootEntity, context.DBcur, dma, count >= 0))
                             {
                                 count++;
                             }
