@@ -450,16 +450,17 @@ namespace WebServices
                 
                 // Keys
                 var additionalIndecies = false;
-                // The first index whose name matches an elastic field with a property becomes the
-                // entity key, and later matches become alternate keys, so the key depends on the
-                // order of IndexDefs. Fixed fields and unmatched index names never become keys.
+                // The first index whose name matches an elastic field with a property on the table
+                // itself becomes the entity key, and later matches become alternate keys, so the
+                // key depends on the order of IndexDefs. Fixed fields, fields moved into a complex
+                // field and unmatched index names never become keys.
                 var alternateKeys = new Dictionary<string, IEdmProperty>();
                 foreach (var index in file.IndexDefs)
                 {
                     var fieldName = index.Key;
                     var indexDef = index.Value;
                     var elasticField = file.ElasticProperties.Values.FirstOrDefault(f => (f.FieldName == fieldName));
-                    if (elasticField?.EdmStructuralProperty != null )
+                    if (elasticField?.EdmStructuralProperty != null && string.IsNullOrEmpty(elasticField.ComplexField))
                     {
                         if (!additionalIndecies)
                         {
@@ -483,9 +484,10 @@ namespace WebServices
 
                     if (alternateKeys.Count > 0)
                     {
-                        // Records the extra index properties as an alternate key annotation on the
+                        // Records each extra index property as an alternate key of its own on the
                         // entity type.
-                        model.AddAlternateKeyAnnotation(entityType, alternateKeys);
+                        foreach (var alternateKey in alternateKeys)
+                            model.AddAlternateKeyAnnotation(entityType, new Dictionary<string, IEdmProperty> { { alternateKey.Key, alternateKey.Value } });
                     }
                 }
             }

@@ -250,9 +250,14 @@ namespace WebServices
                 if (webServices.TryGetValue(function.Class, out IWebService service))
                 {
                     var oppws = SetupOperationPWS(web_pws);
-                    var res = service.Route(oppws, function.Method, data, claimsPrincipal);
-                    CleanupOperationPWS(web_pws, oppws);
-                    return res;
+                    try
+                    {
+                        return service.Route(oppws, function.Method, data, claimsPrincipal);
+                    }
+                    finally
+                    {
+                        CleanupOperationPWS(web_pws, oppws);
+                    }
                 }
                 else
                 {

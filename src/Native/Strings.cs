@@ -57,6 +57,7 @@ namespace WebServices.Native
                 find = find.Slice(idx + 1);
             }
 
+            find = find.Trim();
             if (find.Length > 0)
             {
                 flags.Add(find);

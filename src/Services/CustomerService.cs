@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 using WebServices.Models;
 using WebServices.Native;
@@ -51,8 +52,8 @@ namespace WebServices.Services
 			}
 			else
 			{
+				cust_no = Native.ModScrn.GetModscreenCounter(db, "name", "id", 0, Belrelor.ManagedGlobal.StationIdP, cust_no);
 				cust_no = FindUniqueId(pws, cust_no);
-				Native.ModScrn.GetModscreenCounter(db, "name", "id", 0, Belrelor.ManagedGlobal.StationIdP, cust_no);
 				nameMMD.PutField(1, 0, cust_no);
 				Native.ModScrn.PutModscreenCounter(db, "name", "id", 0, Belrelor.ManagedGlobal.StationIdP, Native.Acstuf.IncDoc(cust_no));
 			}
@@ -93,7 +94,7 @@ namespace WebServices.Services
 			var nameDMA = ManagedMMD.SaveMMD((int)db, nameMMD.Native);
 
 			var login = customer.Email;
-			var pass = newEntity.Password;
+			var pass = HashPassword(newEntity.Password);
 			var sortKey = customer.Names.FirstOrDefault() ?? customer.Email;
 			var arMMD = ManagedMMD.MakeMMD((int)db, ManagedGlobalDatabases.ArFile((int)db));
 			if (Native.Acstuf.DatabaseIsSeedCompany())
@@ -108,7 +109,7 @@ namespace WebServices.Services
 			}
 
 			arMMD.PutField(8, 0, "COD");
-			arMMD.PutField(42, 0, DateTime.Now.ToString("yyyyddMM"));
+			arMMD.PutField(42, 0, DateTime.Now.ToString("yyyyMMdd"));
 			arMMD.PutField(1, 0, sortKey);
 			arMMD.PutRelation(1, 1, nameDMA);
 
@@ -125,7 +126,7 @@ namespace WebServices.Services
 				return Responses.CreateError("No username given");
 
 			var userName = string.IsNullOrEmpty(loginInfo.Email) ? loginInfo.UserName : loginInfo.Email;
-			var passwd = data["password"].Value<string>();
+			var passwd = loginInfo.Password;
 
 			var userDMA = ConfirmCustomer(pws, userName, passwd);
 			if (userDMA != 0)
@@ -162,11 +163,12 @@ namespace WebServices.Services
 
 		private Entity SelectName(ManagedPWS pws, ulong arDMA)
 		{
-			ushort db = pws.dbapl;
+			var db = pws.dbapl == 0 ? (ushort)1 : pws.dbapl;
 
 			var arMMD = ManagedMMD.GetMMD(db, arDMA);
 			var entity = new Entity();
-			if (Strings.CheckFlagString(arMMD.GetFieldString(63, 1), "C"))
+			// Field 63 holds the dealer flags only on the seed company; elsewhere it is the password.
+			if (Native.Acstuf.DatabaseIsSeedCompany() && Strings.CheckFlagString(arMMD.GetFieldString(63, 1), "C"))
 			{
 				entity.IsDealer = true;
 			}
@@ -247,16 +249,15 @@ namespace WebServices.Services
 					if (Native.Acstuf.DatabaseIsSeedCompany())
 					{
 						if (string.Equals(arMMD.GetFieldString(66, 1), userName, StringComparison.InvariantCultureIgnoreCase) &&
-							string.Equals(arMMD.GetFieldString(67, 1), password))
+							VerifyPassword(arMMD.GetFieldString(67, 1), password))
 						{
-							ManagedMMD.FreeMMD(arMMD.Native);
 							return arDMA;
 						}
 					}
 					else
 					{
 						if (string.Equals(arMMD.GetFieldString(62, 1), userName, StringComparison.InvariantCultureIgnoreCase) &&
-							string.Equals(arMMD.GetFieldString(63, 1), password))
+							VerifyPassword(arMMD.GetFieldString(63, 1), password))
 						{
 							return arDMA;
 						}
@@ -385,6 +386,35 @@ namespace WebServices.Services
 				value = Native.Acstuf.IncDoc(value);
 			}
 			return value;
+		}
+
+		const string PasswordHashPrefix = "pbkdf2$";
+		const int PasswordHashIterations = 100000;
+
+		/// <summary>
+		/// The password as the AR record keeps it: "pbkdf2$salt$hash", a salted PBKDF2-SHA256 hash
+		/// in base64.
+		/// </summary>
+		private static string HashPassword(string password)
+		{
+			var salt = RandomNumberGenerator.GetBytes(16);
+			var hash = Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, PasswordHashIterations, HashAlgorithmName.SHA256, 32);
+			return PasswordHashPrefix + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
+		}
+
+		/// <summary>
+		/// Checks a password against the AR record's field: a hash that HashPassword made, or the
+		/// plain text that records filed by the host hold.
+		/// </summary>
+		private static bool VerifyPassword(string stored, string password)
+		{
+			if (stored == null || !stored.StartsWith(PasswordHashPrefix, StringComparison.Ordinal))
+			{
+				return string.Equals(stored, password);
+			}
+			var parts = stored.Split('$');
+			var hash = Rfc2898DeriveBytes.Pbkdf2(password ?? "", Convert.FromBase64String(parts[1]), PasswordHashIterations, HashAlgorithmName.SHA256, 32);
+			return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[2]));
 		}
 	}
 }

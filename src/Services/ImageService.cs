@@ -43,7 +43,7 @@ namespace WebServices.Services
 			{
 				using (var ms = new MemoryStream(bytes))
 				{
-					var image = Image.FromStream(ms, false, true);
+					using var image = Image.FromStream(ms, false, true);
 					using (var memStream = new MemoryStream())
 					{
 						image.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);

@@ -67,10 +67,10 @@ namespace WebServices.Services
 					var count = Math.Min(keyword.Length, 8);
 					var inv_ix9 = ManagedGlobalDatabases.InventoryIx9((int)db);
 					short i = 0;
+					var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
+					Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 					while (true)
 					{
-						var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
-						Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 						ulong invDMA = Native.Record.IndexStep(1, inv_ix9.Native, temp, i);
 
 						if (invDMA == 0 || string.Compare(Encoding.ASCII.GetString(temp, 0, Native.Helpers.Strlen(temp)), 0, keyword, 0, count, true) != 0)
@@ -169,7 +169,7 @@ namespace WebServices.Services
 			Match match = Regex.Match(whlUom, "(\\b[0-9]*\\.*[0-9]+\\b)");
 			if (match.Success)
 			{
-				whlWeight = double.Parse(match.Value);
+				whlWeight = double.Parse(match.Value, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			var relCount = record.RelationCount(1);
 			for (var i = 1; i <= relCount; ++i)
@@ -213,7 +213,7 @@ namespace WebServices.Services
 						Native.SedSI.FromLotUOMf(ref q, uom, ref cost, lotDMA, lotMMD.Native, invKey);
 						q = Math.Floor(q / 10000.0);
 
-						if (uom == "L")
+						if (uom == "L" && whlWeight > 0)
 						{
 							var qBugs = (long)Math.Floor(q / whlWeight);
 							totQty += qBugs;
@@ -299,7 +299,7 @@ namespace WebServices.Services
 				{
 					var invMMD = Belrelor.ManagedMMD.GetMMD(db, invDMA);
 					var showWebFlags = invMMD.GetFieldString(36, 0);
-					if (Native.Strings.CheckFlagString(showWebFlags, "W,WEB,DRM") && CheckLots(db, invMMD, out JToken val))
+					if (Native.Strings.CheckFlagString(showWebFlags, "W,WEB") && !Native.Strings.CheckFlagString(showWebFlags, "DRM") && CheckLots(db, invMMD, out JToken val))
 					{
 						items.Add(val);
 					}

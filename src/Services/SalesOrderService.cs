@@ -361,6 +361,7 @@ namespace WebServices.Services
                             SalesOrder so = SalesOrderFromMMD(mmd);
                             return SetupLotInfo(pws, orderDMA, responseType, null, so);
                         }
+                        return Responses.CreateError(ServiceStatusCode.GeneralError, "Couldn't get sales order to set up its lots.");
                     }
                     finally
                     {

@@ -33,9 +33,27 @@ namespace WebServices.Tests
             Assert.Equal("insert@barn.example", name.GetFieldString(22));
             Assert.Equal("555-0100", name.GetFieldString(9, 1));
             Assert.Equal("insert@barn.example", ar.GetFieldString(62, 1));
-            Assert.Equal("pw", ar.GetFieldString(63, 1));
+            Assert.NotEqual("pw", ar.GetFieldString(63, 1));
+            Assert.Equal(System.DateTime.Now.ToString("yyyyMMdd"), ar.GetFieldString(42, 1));
             Assert.Equal(DmaManagement.GetNameDMA(pws, id), ar.GetRelation(1, 1));
             Assert.NotEqual(id, Insert("second@barn.example"));
+        }
+
+        [Fact]
+        public void InsertTakesTheNameCounterWhenTheArCounterIsEmpty()
+        {
+            var arCounter = HostDatabase.GetCounter("ar/s4/0");
+            HostDatabase.PutCounter("ar/s4/0", "");
+            HostDatabase.PutCounter("name/id/0", "N4000");
+            try
+            {
+                Assert.Equal("N4000", Insert("counter@barn.example"));
+                Assert.Equal("N4001", HostDatabase.GetCounter("name/id/0"));
+            }
+            finally
+            {
+                HostDatabase.PutCounter("ar/s4/0", arCounter);
+            }
         }
 
         [Fact]
@@ -48,9 +66,10 @@ namespace WebServices.Tests
         [Fact]
         public void LoginAnswersTheCustomer()
         {
+            // On a company that is not the seed company, field 63 is the password and no dealer flag.
             var answer = Login("ben@seeds.example", "ben-pass,C");
             Assert.Equal("C1001", (string)answer["data"]["CustomerId"]);
-            Assert.Equal("Dealer", (string)answer["data"]["Role"]);
+            Assert.Equal("Customer", (string)answer["data"]["Role"]);
             Assert.Equal("Suite 2", (string)answer["data"]["Address"]["Streets"][1]);
         }
 

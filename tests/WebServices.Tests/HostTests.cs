@@ -11,6 +11,16 @@ namespace WebServices.Tests
             return JObject.Parse(WebResponder.ReceiveRequest(Host.Program.Setup(), body));
         }
 
+        /// <summary>Writes the first subfield of a stored record's field and answers what it held.</summary>
+        internal static string PutField(ulong dma, int field, string value)
+        {
+            var mmd = Belrelor.ManagedMMD.GetMMD(1, dma);
+            var old = mmd.GetFieldString(field, 0);
+            mmd.PutField(field, 0, value);
+            Belrelor.ManagedMMD.SaveMMDAndDump(1, mmd.Native);
+            return old;
+        }
+
         [Fact]
         public void LoginOfAHostUserGetsTokens()
         {

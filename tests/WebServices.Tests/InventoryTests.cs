@@ -39,6 +39,24 @@ namespace WebServices.Tests
             Assert.Equal(27, Quantity(Call("select_quantities", "{\"for\":[\"CORN-200\"]}"), "CORN-200"));
         }
 
+        [Fact]
+        public void QuantitiesForIdsLeaveRetiredItemsOutAndCountUnweighedPounds()
+        {
+            Assert.Empty((JArray)Call("select_quantities", "{\"for\":[\"ALF-300\"]}")["data"]);
+            // An item sold by a text with no weight in it counts the lots' pounds.
+            var item = DmaManagement.GetInventoryItemDMA(Host.Program.Setup(), "CORN-200");
+            var howSold = HostTests.PutField(item, 28, "BAG");
+            try
+            {
+                Assert.Equal(2204, Quantity(Call("select_quantities", "{\"for\":[\"CORN-200\"]}"), "CORN-200"));
+            }
+            finally
+            {
+                HostTests.PutField(item, 28, howSold);
+            }
+            Assert.True(Native.Strings.CheckFlagString("DRM", "WEB, DRM"));
+        }
+
         [Theory]
         [InlineData("{\"since\":\"abc\"}", "'since' is not a number")]
         [InlineData("{\"since\":{}}", "'since' is not a number")]

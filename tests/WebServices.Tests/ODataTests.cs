@@ -27,6 +27,10 @@ namespace WebServices.Tests
             var csdl = (string)SystemTests.Call("odata", "GetMetaData", "null")["data"];
             Assert.Contains("<EntitySet Name=\"ARs\" EntityType=\"Pilot.NS.AR\">", csdl);
             Assert.True(File.Exists(Path.Combine("DataModel", "csdl.xml")));
+            // INVENTORY's SPECIE and VARIETY indexes are two alternate keys, not one of two fields.
+            var inventory = csdl.Substring(csdl.IndexOf("<EntityType Name=\"INVENTORY\""));
+            inventory = inventory.Substring(0, inventory.IndexOf("</EntityType>"));
+            Assert.Equal(2, inventory.Split("Type=\"OData.Community.Keys.V1.AlternateKey\"").Length - 1);
             Assert.True(File.Exists(Path.Combine("DataModel", "PilotTables.json")));
         }
 
@@ -59,10 +63,29 @@ namespace WebServices.Tests
         [InlineData("NAMEs", "(ID eq 'C1000' or ID eq 'C1002') eq true", "ID", "C1000,C1002")]
         [InlineData("SOs", "FLAG_STRING has Pilot.NS.SalesOrderStatuses'Completed' and ORDER_NUMBER eq 'SO0900'", "ORDER_NUMBER", "SO0900")]
         [InlineData("SOs", "FLAG_STRING has Pilot.NS.SalesOrderStatuses'Void' and ORDER_NUMBER eq 'SO0900'", "ORDER_NUMBER", "")]
+        [InlineData("SOs", "FLAG_STRING has Pilot.NS.SalesOrderStatuses'Completed,Void' and ORDER_NUMBER eq 'SO0900'", "ORDER_NUMBER", "")]
+        [InlineData("SOs", "FLAG_STRING has 'Completed' and ORDER_NUMBER eq 'SO0900'", "ORDER_NUMBER", "SO0900")]
         public void FilterComparesStringsIntegersDatesBooleansAndEnums(string set, string filter, string key, string expected)
         {
             var answer = Get(set + "?$filter=" + filter + "&$select=" + key);
             Assert.Equal(expected, string.Join(",", Values(answer, key)));
+        }
+
+        [Fact]
+        public void FlagLettersPastBit31AreNotLowerFlags()
+        {
+            // W is bit 32 of the SO's flags, which has no member; it is no Void.
+            var order = DmaManagement.GetOrderDMA(Host.Program.Setup(), "SO0900");
+            var flags = HostTests.PutField(order, 31, "1,W");
+            try
+            {
+                Assert.Empty(Values(Get("SOs?$filter=FLAG_STRING has Pilot.NS.SalesOrderStatuses'Void' and ORDER_NUMBER eq 'SO0900'&$select=ORDER_NUMBER"), "ORDER_NUMBER"));
+                Assert.Equal("Completed", (string)Get("SOs('SO0900')?$select=FLAG_STRING")["data"]["FLAG_STRING"]);
+            }
+            finally
+            {
+                HostTests.PutField(order, 31, flags);
+            }
         }
 
         [Fact]

@@ -20,6 +20,15 @@ namespace WebServices.Tests
         }
 
         [Fact]
+        public void ServiceThatThrowsGivesBackTheCurrentPws()
+        {
+            var pws = Host.Program.Setup();
+            var answer = JObject.Parse(WebResponder.ReceiveRequest(pws, "{" + SystemTests.WebUser + ",\"function\":{\"Class\":\"customer\",\"Method\":\"insert\"},\"data\":{}}"));
+            Assert.StartsWith("Unknown error", (string)answer["message"]);
+            Assert.Same(pws, ManagedPWS.Current);
+        }
+
+        [Fact]
         public void BodyThatIsNotJsonIsRefused()
         {
             var answer = Send("this is not json");

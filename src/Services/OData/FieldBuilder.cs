@@ -108,7 +108,7 @@ namespace WebServices.Services.OData {
                         // are dropped, and the remaining member names are joined with commas.
                         var fieldValues = strValue.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                             .Where(f => f.Length == 1 && char.IsLetterOrDigit(f[0]))
-                            .Select(f => 1 << (int.TryParse(f, out var i) ? i : (char.ToUpper(f[0]) - 65) + 10))
+                            .Select(f => 1L << (int.TryParse(f, out var i) ? i : (char.ToUpper(f[0]) - 65) + 10))
                             .Select(f => elasticFieldDef.EnumType.Members.FirstOrDefault(m => m.Value.Value == f))
                             .Where(f => f != null)
                             .Select(f => f.Name);

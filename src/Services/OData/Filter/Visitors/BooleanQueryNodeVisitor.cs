@@ -189,10 +189,10 @@ namespace WebServices.Services.OData.Filter.Visitors
                     {
                         long l = left.Process(fe, r);
                         long rg = right.Process(fe, r);
-                        // True when any bit is shared, not all: a value of 5 (bits 1 and 4) with a
-                        // right operand of 4 gives 5 & 4 = 4, so true; with 2 it gives 0, so
-                        // false; with 6 it gives 4, so true.
-                        return (l & rg) != 0;
+                        // True when every bit of the right operand is set: a value of 5 (bits 1
+                        // and 4) with a right operand of 4 gives 5 & 4 = 4, so true; with 2 it
+                        // gives 0, so false; with 6 it gives 4, not 6, so false.
+                        return (l & rg) == rg;
                     });
                 }
                 break;

@@ -43,17 +43,17 @@ namespace WebServices.Services.OData.Filter.Visitors
                     var s = r.GetFieldString(elasticPropertyDef.Index);
                     // Flag values are stored as comma-separated one-character codes, each naming a
                     // bit: digits give their own number, letters give 10 for A, 11 for B and so
-                    // on. For example "1,B" gives 1 << 1 | 1 << 11 = 2 | 2048 = 2050; tokens
-                    // longer than one character are skipped.
+                    // on, up to 35 for Z. For example "1,B" gives 1 << 1 | 1 << 11 = 2 | 2048 =
+                    // 2050; tokens longer than one character are skipped.
                     if (elasticPropertyDef.EnumType.IsFlags)
                         return s.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                             .Where(f => f.Length == 1 && char.IsLetterOrDigit(f[0]))
                             .Select(f =>
                             {
                                 int v;
-                                return 1 << (int.TryParse(f, out v) ? v : char.ToUpper(f[0]) - 'A' + 0xa);
+                                return 1L << (int.TryParse(f, out v) ? v : char.ToUpper(f[0]) - 'A' + 0xa);
                             })
-                            .Aggregate(0, (a, i) => a | i);
+                            .Aggregate(0L, (a, i) => a | i);
                     // A non-flag value is a single code read the same way: "7" gives 7 and "c"
                     // gives 12; any other text falls through to 0.
                     if (s.Length == 1 && char.IsLetterOrDigit(s[0]))
@@ -112,12 +112,12 @@ namespace WebServices.Services.OData.Filter.Visitors
                     return new Constant<long>(bs);
             }
 
-            // Otherwise the literal is split on commas and each part is matched to a member by
-            // exact, case-sensitive name; names that match nothing are dropped. With members Red =
-            // 1 and Blue = 4, "Red,Blue" gives 5.
+            // Otherwise the member names, without the literal's type prefix and quotes, are split
+            // on commas and each part is matched to a member by exact, case-sensitive name; names
+            // that match nothing are dropped. With members Red = 1 and Blue = 4, "Red,Blue" gives 5.
             if (((SingleValueNode) nodeIn).TypeReference.Definition is EdmEnumType enumType)
                 return new Constant<long>(
-                    nodeIn.LiteralText.Split(',')
+                    ((nodeIn.Value as ODataEnumValue)?.Value ?? nodeIn.LiteralText).Split(',')
                         .Select(t => enumType.Members.FirstOrDefault(m => m.Name == t))
                         .Where(m => m != null)
                         .Aggregate(0L, (a, m) => a | m.Value.Value)
