@@ -276,7 +276,6 @@ namespace WebServices
             {
                 var dupes = namedFiles.Value;
                 var file = dupes.First();
-                var dupeCount = dupes.Count;
 
                 var name = file.Name;
                 var entityType = new EdmEntityType(PilotNamespace, name);
@@ -348,7 +347,6 @@ namespace WebServices
                 var elasticFields = new JArray();
                 foreach (var prop in file.ElasticProperties)
                 {
-                    var key = prop.Key;
                     var elastic = prop.Value;
                     // Fields whose names contain a control character or anything above 0x7F are
                     // skipped entirely: no JSON, no override and no property. The character 0x7F
@@ -374,18 +372,15 @@ namespace WebServices
 
                         // Nullable reference: the enum type if one was resolved, otherwise the
                         // primitive type of elastic.Type.
-                        IEdmTypeReference milk;
+                        IEdmTypeReference propertyType;
                         if (elastic.EnumType != null)
                         {
-                            var propertyType = new EdmEnumTypeReference(elastic.EnumType, true);
-                            milk = propertyType;
+                            propertyType = new EdmEnumTypeReference(elastic.EnumType, true);
                         }
                         else
                         {
-                            var propertyType = new EdmPrimitiveTypeReference(EdmCoreModel.Instance.GetPrimitiveType(elastic.Type), true);
-                            milk = propertyType;
+                            propertyType = new EdmPrimitiveTypeReference(EdmCoreModel.Instance.GetPrimitiveType(elastic.Type), true);
                         }
-                        var propertyType2 = milk;
 
                         // Without a ComplexField the property goes on the table itself. Only
                         // ElasticCollectionType.Collection makes a collection, so COMMENTS with
@@ -394,13 +389,13 @@ namespace WebServices
                         {
                             if (elastic.IsCollection == ElasticCollectionType.Collection)
                             {
-                                var edmCollection = new EdmCollectionTypeReference(new EdmCollectionType(propertyType2));
+                                var edmCollection = new EdmCollectionTypeReference(new EdmCollectionType(propertyType));
                                 var edmStruct = entityType.AddStructuralProperty(elastic.FieldName, edmCollection);
                                 elastic.EdmStructuralProperty = edmStruct;
                             }
                             else
                             {
-                                var edmStruct = entityType.AddStructuralProperty(elastic.FieldName, propertyType2);
+                                var edmStruct = entityType.AddStructuralProperty(elastic.FieldName, propertyType);
                                 elastic.EdmStructuralProperty = edmStruct;
                             }
                         }
@@ -408,7 +403,7 @@ namespace WebServices
                         {
                             // Reached only when the table defines the named complex field; a field
                             // naming one the table lacks gets no property at all.
-                            var edmStruct = ((EdmStructuredType)ct.EdmType ).AddStructuralProperty(elastic.FieldName, propertyType2);
+                            var edmStruct = ((EdmStructuredType)ct.EdmType ).AddStructuralProperty(elastic.FieldName, propertyType);
                             elastic.EdmStructuralProperty = edmStruct;
                         }
                     }
@@ -420,7 +415,6 @@ namespace WebServices
                 var relations = new JArray();
                 foreach (var prop in file.RelationProperties)
                 {
-                    var key = prop.Key;
                     var relation = prop.Value;
                     // Uses the same name filter as elastic fields. Navigation properties are
                     // created later, in BuildEntityRelations, once every table is registered.
@@ -449,7 +443,7 @@ namespace WebServices
                     tableAllData.Add("RelationProperties", relations);
                 
                 // Keys
-                var additionalIndecies = false;
+                var keyAdded = false;
                 // The first index whose name matches an elastic field with a property on the table
                 // itself becomes the entity key, and later matches become alternate keys, so the
                 // key depends on the order of IndexDefs. Fixed fields, fields moved into a complex
@@ -462,10 +456,10 @@ namespace WebServices
                     var elasticField = file.ElasticProperties.Values.FirstOrDefault(f => (f.FieldName == fieldName));
                     if (elasticField?.EdmStructuralProperty != null && string.IsNullOrEmpty(elasticField.ComplexField))
                     {
-                        if (!additionalIndecies)
+                        if (!keyAdded)
                         {
                             entityType.AddKeys(elasticField.EdmStructuralProperty );
-                            additionalIndecies = true;
+                            keyAdded = true;
                         }
                         else
                         {

@@ -182,7 +182,7 @@ namespace WebServices
             {"salesOrders", new SalesOrderService()},
             {"inventory", new InventoryService()},
             {"name", new NameService()},
-            {"purchaseInvoice", new PurcahseInvoiceService()},
+            {"purchaseInvoice", new PurchaseInvoiceService()},
             {"system", new SystemService()}
         };
 
@@ -303,8 +303,7 @@ namespace WebServices
                     return false;
                 }
 
-                string clear_passwd = case_sensitive_password;
-                if (case_sensitive_user != user || clear_passwd != passwd)
+                if (case_sensitive_user != user || case_sensitive_password != passwd)
                 {
                     claimsPrincipal = null;
                     return false;

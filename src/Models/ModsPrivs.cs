@@ -42,7 +42,7 @@ namespace WebServices.Models
         Developer = 16777216, // Developer Module
         FundAccounting = 33554432, // Fund Accounting Module
         SystemOperator = 67108864, // System Operator Module
-        ProjectMAnagement = 134217728, // Project Management Module
+        ProjectManagement = 134217728, // Project Management Module
         NoErrMsg = 268435456,              // No Error Msg when Module Not avail.
     }
 

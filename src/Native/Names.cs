@@ -11,7 +11,7 @@ namespace WebServices.Native
 {
     internal static class Names
     {
-        public static unsafe string MaleAlphaName(string names)
+        public static unsafe string MakeAlphaName(string names)
         {
             var nameBytes = new byte[Encoding.ASCII.GetByteCount(names) + 1];
             Encoding.ASCII.GetBytes(names, 0, names.Length, nameBytes, 0);

@@ -9,11 +9,11 @@ namespace WebServices.Native
 {
     internal static class SedInv
     {
-        public static unsafe void GetLotCommitted(IntPtr lotMMD, out double comitted)
+        public static unsafe void GetLotCommitted(IntPtr lotMMD, out double committed)
         {
             // Pinning the out parameter hands the native code a pointer straight to the caller's
             // variable.
-            fixed (double* lc = &comitted)
+            fixed (double* lc = &committed)
             {
                 // The lot address is 0 and every other output pointer is null, so the lot is given
                 // only through lotMMD.

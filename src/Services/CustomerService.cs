@@ -64,7 +64,7 @@ namespace WebServices.Services
 			{
 				var name = customer.Names[i];
 				nameMMD.PutField(2, i + 1, name);
-				nameMMD.PutField(3, i + 1, Native.Names.MaleAlphaName(name));
+				nameMMD.PutField(3, i + 1, Native.Names.MakeAlphaName(name));
 			}
 
 			nameMMD.PutField(3, customer.Names.Count + 1, customer.Email.Length > 11 ? customer.Email.Substring(0, 11) : customer.Email);
@@ -325,7 +325,7 @@ namespace WebServices.Services
 				{
 					var name = request.Names[i];
 					nameMMD.PutField(2, i + 1, name);
-					nameMMD.PutField(3, i + 1, Native.Names.MaleAlphaName(name));
+					nameMMD.PutField(3, i + 1, Native.Names.MakeAlphaName(name));
 				}
 
 				if (request.Email.Length > 11)

@@ -47,7 +47,7 @@ namespace WebServices.Services
 		private List<InventoryItem> GetRecords(ManagedPWS pws, Search search)
 		{
 			ushort db = 1;
-			List<ulong> arDMAs = new List<ulong>();
+			List<ulong> invDMAs = new List<ulong>();
 			foreach (var keyword in search.Keywords)
 			{
 				if (search.ById)
@@ -56,10 +56,10 @@ namespace WebServices.Services
 					var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
 					Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 
-					var invDMA = Native.Record.IndexBest(1, inv_ix1.Native, temp);
+					var invDMA = Native.Record.IndexBest(db, inv_ix1.Native, temp);
 					if (string.Equals(Encoding.ASCII.GetString(temp, 0, Native.Helpers.Strlen(temp)), keyword, StringComparison.InvariantCultureIgnoreCase))
 					{
-						arDMAs.Add(invDMA);
+						invDMAs.Add(invDMA);
 					}
 				}
 				else
@@ -71,14 +71,14 @@ namespace WebServices.Services
 					Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 					while (true)
 					{
-						ulong invDMA = Native.Record.IndexStep(1, inv_ix9.Native, temp, i);
+						ulong invDMA = Native.Record.IndexStep(db, inv_ix9.Native, temp, i);
 
 						if (invDMA == 0 || string.Compare(Encoding.ASCII.GetString(temp, 0, Native.Helpers.Strlen(temp)), 0, keyword, 0, count, true) != 0)
 						{
 							break;
 						}
 
-						arDMAs.Add(invDMA);
+						invDMAs.Add(invDMA);
 
 						if (i == 0)
 						{
@@ -89,11 +89,10 @@ namespace WebServices.Services
 			}
 
 			var results = new List<InventoryItem>();
-			var matchCount = 0;
 
-			for (var i = 0; i < arDMAs.Count; i++)
+			for (var i = 0; i < invDMAs.Count; i++)
 			{
-				var invMMD = ManagedMMD.GetMMD(db, arDMAs[i]);
+				var invMMD = ManagedMMD.GetMMD(db, invDMAs[i]);
 				{
 					var showWebFlags = invMMD.GetFieldString(36, 0);
 					if (Native.Strings.CheckFlagString(showWebFlags, "WEB") && !Native.Strings.CheckFlagString(showWebFlags, "DRM"))
@@ -105,8 +104,6 @@ namespace WebServices.Services
 						item.UnitPrice = invMMD.GetFixedFieldDouble(8) / 10000.0;
 						item.PriceUOM = invMMD.GetFieldString(17, 0);
 						results.Add(item);
-
-						matchCount++;
 					}
 				}
 				ManagedMMD.FreeMMD(invMMD.Native);
@@ -215,8 +212,8 @@ namespace WebServices.Services
 
 						if (uom == "L" && whlWeight > 0)
 						{
-							var qBugs = (long)Math.Floor(q / whlWeight);
-							totQty += qBugs;
+							var qUnits = (long)Math.Floor(q / whlWeight);
+							totQty += qUnits;
 						}
 						else
 						{
@@ -256,7 +253,7 @@ namespace WebServices.Services
 			short i = 0;
 			while (true)
 			{
-				var invDMA = Native.Record.IndexStep(1, inv_ix1.Native, buffer, i);
+				var invDMA = Native.Record.IndexStep(db, inv_ix1.Native, buffer, i);
 				if (invDMA == 0)
 				{
 					break;
@@ -294,7 +291,7 @@ namespace WebServices.Services
 				var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(id) + 1, 40)];
 				Encoding.ASCII.GetBytes(id.ToUpper(), 0, id.Length, temp, 0);
 
-				var invDMA = Native.Record.IndexExact((ushort)1, inv_ix1.Native, temp);
+				var invDMA = Native.Record.IndexExact(db, inv_ix1.Native, temp);
 				if (id.Equals(Encoding.ASCII.GetString(temp, 0, Native.Helpers.Strlen(temp)), StringComparison.InvariantCultureIgnoreCase))
 				{
 					var invMMD = Belrelor.ManagedMMD.GetMMD(db, invDMA);

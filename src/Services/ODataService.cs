@@ -80,22 +80,15 @@ namespace WebServices.Services
 
 		private static void WriteModelToCsdl(IEdmModel model, string fileName)
 		{
-			var path = fileName;
 			var xws = new System.Xml.XmlWriterSettings();
 			xws.Indent = true;
 			xws.IndentChars = "   ";
-			using (var writer = System.Xml.XmlWriter.Create(path, xws))
+			using (var writer = System.Xml.XmlWriter.Create(fileName, xws))
 			{
 				IEnumerable<EdmError> errors;
 				// TryWriteCsdl reports failure through its return value and error list instead of
 				// throwing.
-				if (!CsdlWriter.TryWriteCsdl(model, writer, CsdlTarget.OData, out errors))
-				{
-					foreach (var error in errors)
-					{
-					}
-					return;
-				}
+				CsdlWriter.TryWriteCsdl(model, writer, CsdlTarget.OData, out errors);
 			}
 		}
 
@@ -166,9 +159,6 @@ namespace WebServices.Services
 				var uri = new Uri(serviceRoot, url);
 				var parser = new ODataUriParser(this.edmModel, serviceRoot, uri);
 				var uriResult = parser.ParseUri();
-
-				var firstPathSegment = uriResult.Path.FirstSegment;
-				var identifier = firstPathSegment.Identifier;
 
 				RootPathTranslator topProcessor;
 				topProcessor = new StartTranslator(

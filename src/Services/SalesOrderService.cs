@@ -158,7 +158,7 @@ namespace WebServices.Services
             Tile0.OutProbe("Sales Orders Service, Create Sales Order, id " + soi.OrderID);
 
             var mmd = ManagedMMD.MakeMMD();
-            NewSalesOrder_toMMD(pws, mmd, nameDMA, soi);
+            NewSalesOrderToMMD(pws, mmd, nameDMA, soi);
 
             var status = SedSO.DealerCreateSalesorder(mmd);
 
@@ -915,7 +915,7 @@ namespace WebServices.Services
             }
         }
 
-        private void NewSalesOrder_toMMD(ManagedPWS pws, ManagedMMD mmd, ulong nameDMA, NewSalesOrder salesOrder)
+        private void NewSalesOrderToMMD(ManagedPWS pws, ManagedMMD mmd, ulong nameDMA, NewSalesOrder salesOrder)
         {
             if (salesOrder.OrderID.Length > 0)
             {

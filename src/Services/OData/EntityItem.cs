@@ -13,7 +13,7 @@ namespace WebServices.Services.OData
 
         public SelectExpandClause SelectExpand { get; set; }
 
-        public void SetFilterClaus(FilterClause filterClause, PilotODataContext context)
+        public void SetFilterClause(FilterClause filterClause, PilotODataContext context)
         {
             this.Filter = filterClause;
             if (this.Filter?.Expression != null)

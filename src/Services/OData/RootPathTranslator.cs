@@ -140,19 +140,19 @@ namespace WebServices.Services.OData
                 };
                 // Compiles the request's $filter once for the whole set, and the same EntityItem
                 // is reused for every record.
-                rootEntity.SetFilterClaus(odataUri.Filter, this.context);
+                rootEntity.SetFilterClause(odataUri.Filter, this.context);
 
                 ODataWriter odataWriter = writer.CreateODataResourceSetWriter(this.FileEntry.EntitySet);
-                var odataREsourceSet = new ODataResourceSet();
+                var odataResourceSet = new ODataResourceSet();
                 // Names the set after the path segment and the entity type after the file entry,
                 // so the serializer can emit their metadata.
-                odataREsourceSet.SetSerializationInfo(new ODataResourceSerializationInfo
+                odataResourceSet.SetSerializationInfo(new ODataResourceSerializationInfo
                 {
                     NavigationSourceName = this.segment.Identifier,
                     NavigationSourceEntityTypeName = this.FileEntry.Name
                 });
 
-                odataWriter.Write(odataREsourceSet, () =>
+                odataWriter.Write(odataResourceSet, () =>
                 {
                     // Same limit as the count branch: the loop ends once HandleEntity has returned
                     // true Skip + Top times, or at the end of the chain. The first Skip records
@@ -243,7 +243,7 @@ namespace WebServices.Services.OData
             {
                 SelectExpand = odataUri.SelectAndExpand,
             };
-            rootEntity.SetFilterClaus(odataUri.Filter, this.context);
+            rootEntity.SetFilterClause(odataUri.Filter, this.context);
             // A single-resource writer is used here instead of a set writer, so the response is a
             // single entity rather than a collection.
             var odataWriter = writer.CreateODataResourceWriter(this.segment.NavigationSource);

@@ -79,7 +79,7 @@ namespace WebServices.Services.OData
                 // Each deferred property gets its own EntityItem, so the nested $select/$expand
                 // and $filter apply only to the related or complex values.
                 var entityItem = new EntityItem() { SelectExpand = selectExpand };
-                entityItem.SetFilterClaus(filter, this.context);
+                entityItem.SetFilterClause(filter, this.context);
                 // Finish reads the record only when it is invoked, so it must run while the record
                 // behind recordMMD is still loaded.
                 return new EntityDeferredProperty
@@ -90,7 +90,7 @@ namespace WebServices.Services.OData
             if (this.fileEntry.ComplexFields.TryGetValue(this.segment.Identifier, out ComplexTypeDef complexTypeDef))
             {
                 var entityItem = new EntityItem() { SelectExpand = selectExpand };
-                entityItem.SetFilterClaus(filter, this.context);
+                entityItem.SetFilterClause(filter, this.context);
                 //write complex
                 return new EntityDeferredProperty
                 {
@@ -134,7 +134,7 @@ namespace WebServices.Services.OData
             else if (this.fileEntry.RelationProperties.TryGetValue(this.segment.Identifier, out RelationDef relationProperty))
             {
                 var entityItem = new EntityItem() { SelectExpand = selectExpand };
-                entityItem.SetFilterClaus(filter, this.context);
+                entityItem.SetFilterClause(filter, this.context);
                 return new EntityDeferredProperty
                 {
                     Finish = (writer) => FieldBuilder.MakeRelationProp(writer, this.context, this.recordMMD, relationProperty, entityItem, subIndex),
@@ -143,7 +143,7 @@ namespace WebServices.Services.OData
             else if (this.fileEntry.ComplexFields.TryGetValue(this.segment.Identifier, out ComplexTypeDef complexTypeDef))
             {
                 var entityItem = new EntityItem() { SelectExpand = selectExpand };
-                entityItem.SetFilterClaus(filter, this.context);
+                entityItem.SetFilterClause(filter, this.context);
                 //write complex
                 return new EntityDeferredProperty
                 {

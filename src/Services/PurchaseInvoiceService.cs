@@ -9,7 +9,7 @@ using WebServices.Native;
 
 namespace WebServices.Services
 {
-	partial class PurcahseInvoiceService : IWebService
+	partial class PurchaseInvoiceService : IWebService
 	{
 		public string Route(ManagedPWS pws, string method, JToken data, ClaimsPrincipal claimsPrincipal)
 		{

@@ -8,7 +8,7 @@ using WebServices.Models;
 
 namespace WebServices.Services
 {
-	partial class PurcahseInvoiceService
+	partial class PurchaseInvoiceService
 	{
 		private string SelectPurchaseInvoice(ManagedPWS pws, JToken data)
 		{
