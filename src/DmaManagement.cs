@@ -49,10 +49,9 @@ namespace WebServices
             var apl = pws.dbapl;
             unsafe
             {
-                byte[] byteArray = orderKeyBytes;
-                fixed (byte* pByte = &byteArray[0])
+                fixed (byte* pByte = &orderKeyBytes[0])
                 {
-                    return Native.Record.Native.ixexac(apl, ManagedGlobalDatabases.SalesOrderIx1((int)apl).Native, pByte);
+                    return Native.Record.Native.ixexac(apl, ManagedGlobalDatabases.SalesOrderIx1(apl).Native, pByte);
                 }
             }
         }
@@ -68,12 +67,11 @@ namespace WebServices
             var apl = pws.dbapl;
             unsafe
             {
-                byte[] byteArray = nameKeyBytes;
-                fixed (byte* pByte = &byteArray[0])
+                fixed (byte* pByte = &nameKeyBytes[0])
                 {
                     // Uses ixbest where the order and inventory lookups use ixexac; the native
                     // result is returned unchanged.
-                    return Native.Record.Native.ixbest(apl, ManagedGlobalDatabases.NameIx1((int)apl).Native, pByte);
+                    return Native.Record.Native.ixbest(apl, ManagedGlobalDatabases.NameIx1(apl).Native, pByte);
                 }
             }
         }
@@ -89,10 +87,9 @@ namespace WebServices
             var apl = pws.dbapl;
             unsafe
             {
-                byte[] byteArray = inventoryKeyBytes;
-                fixed (byte* pByte = &byteArray[0])
+                fixed (byte* pByte = &inventoryKeyBytes[0])
                 {
-                    return Native.Record.Native.ixexac(apl, ManagedGlobalDatabases.InventoryIx1((int)apl).Native, pByte);
+                    return Native.Record.Native.ixexac(apl, ManagedGlobalDatabases.InventoryIx1(apl).Native, pByte);
                 }
             }
         }

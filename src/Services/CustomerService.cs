@@ -42,7 +42,7 @@ namespace WebServices.Services
 			}
 
 			ushort db = pws.dbapl;
-			var nameMMD = ManagedMMD.MakeMMD((int)db, ManagedGlobalDatabases.NameFile((int)db));
+			var nameMMD = ManagedMMD.MakeMMD(db, ManagedGlobalDatabases.NameFile(db));
 			var cust_no = Native.ModScrn.GetModscreenCounter(db, "ar", "s4", 0, Belrelor.ManagedGlobal.StationIdP, "");
 			if (!string.IsNullOrEmpty(cust_no))
 			{
@@ -91,12 +91,12 @@ namespace WebServices.Services
 			const short type = 16;
 			nameMMD.PutFixedField16(-2, type);
 
-			var nameDMA = ManagedMMD.SaveMMD((int)db, nameMMD.Native);
+			var nameDMA = ManagedMMD.SaveMMD(db, nameMMD.Native);
 
 			var login = customer.Email;
 			var pass = HashPassword(newEntity.Password);
 			var sortKey = customer.Names.FirstOrDefault() ?? customer.Email;
-			var arMMD = ManagedMMD.MakeMMD((int)db, ManagedGlobalDatabases.ArFile((int)db));
+			var arMMD = ManagedMMD.MakeMMD(db, ManagedGlobalDatabases.ArFile(db));
 			if (Native.Acstuf.DatabaseIsSeedCompany())
 			{
 				arMMD.PutField(66, 0, login);
@@ -113,9 +113,9 @@ namespace WebServices.Services
 			arMMD.PutField(1, 0, sortKey);
 			arMMD.PutRelation(1, 1, nameDMA);
 
-			var arDMA = ManagedMMD.SaveMMD((int)db, arMMD.Native);
+			var arDMA = ManagedMMD.SaveMMD(db, arMMD.Native);
 			nameMMD.PutRelation(1, 1, arDMA);
-			ManagedMMD.SaveMMDAndDump((int)db, nameMMD.Native);
+			ManagedMMD.SaveMMDAndDump(db, nameMMD.Native);
 			return Responses.CreateSuccess("Id is " + cust_no, cust_no);
 		}
 
@@ -233,7 +233,7 @@ namespace WebServices.Services
 			ulong arDMA;
 			var funct = 0;
 
-			while ((arDMA = Native.Record.IndexStep(db, Belrelor.ManagedGlobalDatabases.ArIx1((int)db).Native, ar_source, (short)funct)) != 0
+			while ((arDMA = Native.Record.IndexStep(db, Belrelor.ManagedGlobalDatabases.ArIx1(db).Native, ar_source, (short)funct)) != 0
 				&& string.Compare(userName, 0, Encoding.ASCII.GetString(ar_source, 0, Native.Helpers.Strlen(ar_source)), 0, Math.Min(10, userName.Length), true) == 0)
 			{
 				var arMMD = ManagedMMD.GetMMD(db, arDMA);
@@ -287,7 +287,7 @@ namespace WebServices.Services
 			ulong arDMA;
 			short funct = 0;
 
-			while ((arDMA = Native.Record.IndexStep(db, Belrelor.ManagedGlobalDatabases.ArIx1((int)db).Native, ar_source, funct)) != 0
+			while ((arDMA = Native.Record.IndexStep(db, Belrelor.ManagedGlobalDatabases.ArIx1(db).Native, ar_source, funct)) != 0
 				&& string.Compare(email, 0, Encoding.ASCII.GetString(ar_source, 0, Native.Helpers.Strlen(ar_source)), 0, Math.Min(10, email.Length), true) == 0)
 			{
 				funct = 1;
@@ -362,7 +362,7 @@ namespace WebServices.Services
 				nameMMD.PutField(7, 0, request.Address.Zip);
 				nameMMD.PutField(8, 0, request.Address.Country);
 
-				ManagedMMD.SaveMMDAndDump((int)db, nameMMD.Native);
+				ManagedMMD.SaveMMDAndDump(db, nameMMD.Native);
 				return Responses.Success;
 			}
 			return Responses.CreateError(ServiceStatusCode.DoesNotExist, "Could not find account with id " + request.CustomerId);
@@ -375,7 +375,7 @@ namespace WebServices.Services
 			{
 				Array.Clear(buffer, 0, buffer.Length);
 				Encoding.ASCII.GetBytes(value, 0, value.Length, buffer, 0);
-				Native.Record.IndexBest(pws.dbapl, Belrelor.ManagedGlobalDatabases.NameIx1((int)pws.dbapl).Native, buffer);
+				Native.Record.IndexBest(pws.dbapl, Belrelor.ManagedGlobalDatabases.NameIx1(pws.dbapl).Native, buffer);
 
 				var res = Encoding.ASCII.GetString(buffer, 0, Native.Helpers.Strlen(buffer));
 				if (!value.Equals(res))

@@ -37,7 +37,7 @@ namespace WebServices.Services
 				return Responses.CreateError(ImageStatusCode.BadRequest, "No image bytes given");
 			}
 
-			var imageMMD = ManagedMMD.MakeMMD((int)pws.dbapl, ManagedGlobalDatabases.ImageFile((int)pws.dbapl));
+			var imageMMD = ManagedMMD.MakeMMD(pws.dbapl, ManagedGlobalDatabases.ImageFile(pws.dbapl));
 			var bytes = System.Convert.FromBase64String(imageData.ImageBytes);
 			try
 			{

@@ -52,7 +52,7 @@ namespace WebServices.Services
 			{
 				if (search.ById)
 				{
-					var inv_ix1 = ManagedGlobalDatabases.InventoryIx1((int)db);
+					var inv_ix1 = ManagedGlobalDatabases.InventoryIx1(db);
 					var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
 					Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
 
@@ -65,7 +65,7 @@ namespace WebServices.Services
 				else
 				{
 					var count = Math.Min(keyword.Length, 8);
-					var inv_ix9 = ManagedGlobalDatabases.InventoryIx9((int)db);
+					var inv_ix9 = ManagedGlobalDatabases.InventoryIx9(db);
 					short i = 0;
 					var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(keyword) + 1, 40)];
 					Encoding.ASCII.GetBytes(keyword.ToUpper(), 0, keyword.Length, temp, 0);
@@ -249,7 +249,7 @@ namespace WebServices.Services
 			ushort db = 1;
 			var items = new JArray();
 			var buffer = new byte[40];
-			ManagedMMD inv_ix1 = ManagedGlobalDatabases.InventoryIx1((int)db);
+			ManagedMMD inv_ix1 = ManagedGlobalDatabases.InventoryIx1(db);
 			short i = 0;
 			while (true)
 			{
@@ -287,7 +287,7 @@ namespace WebServices.Services
 			var items = new JArray();
 			foreach (var id in ids)
 			{
-				var inv_ix1 = ManagedGlobalDatabases.InventoryIx1((int)db);
+				var inv_ix1 = ManagedGlobalDatabases.InventoryIx1(db);
 				var temp = new byte[Math.Max(Encoding.ASCII.GetByteCount(id) + 1, 40)];
 				Encoding.ASCII.GetBytes(id.ToUpper(), 0, id.Length, temp, 0);
 

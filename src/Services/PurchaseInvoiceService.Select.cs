@@ -16,7 +16,7 @@ namespace WebServices.Services
 			if (string.IsNullOrEmpty(request?.Id)) return Responses.CreateError(ServiceStatusCode.RequestError, "Purchase invoice ID required.");
 
 			var db = pws.dbapl;
-			var invoiceDMA = Native.Record.IndexExact(db, ManagedGlobalDatabases.PurchaseInvoiceIx1((int)db).Native, request.Id);
+			var invoiceDMA = Native.Record.IndexExact(db, ManagedGlobalDatabases.PurchaseInvoiceIx1(db).Native, request.Id);
 			if (invoiceDMA == 0)
 			{
 				return Responses.CreateError(ServiceStatusCode.DoesNotExist, "Purchase invoice " + request.Id + " does not exist.");
